@@ -18,9 +18,9 @@ namespace DomainBasedEMailScraper.Tests
         {
             var probe = new TcpListener(IPAddress.Loopback, 0);
             probe.Start();
-            Port = ((IPEndPoint)probe.LocalEndpoint).Port;
+            int port = ((IPEndPoint)probe.LocalEndpoint).Port;
             probe.Stop();
-            Authority = "127.0.0.1:" + Port;
+            Authority = "127.0.0.1:" + port;
             _listener.Prefixes.Add("http://" + Authority + "/");
             _listener.Start();
             Task.Run(async () =>
@@ -51,8 +51,6 @@ namespace DomainBasedEMailScraper.Tests
                 }
             });
         }
-
-        public int Port { get; private set; }
 
         /// <summary>
         /// "127.0.0.1:port", for targets written without a scheme.
