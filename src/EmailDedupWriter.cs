@@ -190,8 +190,10 @@ namespace DomainBasedEMailScraper
             }
 
             CloseWriter(ref writer, ref writerPath);
-            // GetDirectoryName returns null for a root path. The base directory is used then.
-            Directory.CreateDirectory(Path.GetDirectoryName(expectedPath) ?? AppDomain.CurrentDomain.BaseDirectory);
+            // GetDirectoryName returns null for a root path and an empty string for a bare file
+            // name. The base directory is used then.
+            string directory = Path.GetDirectoryName(expectedPath);
+            Directory.CreateDirectory(string.IsNullOrEmpty(directory) ? AppDomain.CurrentDomain.BaseDirectory : directory);
             // Append mode. Encoding.UTF8 writes its byte-order mark only when the file starts out
             // empty.
             writer = new StreamWriter(expectedPath, true, Encoding.UTF8);

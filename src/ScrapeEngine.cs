@@ -38,13 +38,15 @@ namespace DomainBasedEMailScraper
             if (options == null) throw new ArgumentNullException(nameof(options));
             if (stats == null) throw new ArgumentNullException(nameof(stats));
 
-            // Output folders must exist before the first write. A null directory name falls back
-            // to the application folder.
+            // Output folders must exist before the first write. A null directory name, or the empty
+            // one of a bare file name, falls back to the application folder.
+            string outputDirectory = Path.GetDirectoryName(options.OutputFilePath);
             Directory.CreateDirectory(
-                Path.GetDirectoryName(options.OutputFilePath) ?? AppDomain.CurrentDomain.BaseDirectory);
+                string.IsNullOrEmpty(outputDirectory) ? AppDomain.CurrentDomain.BaseDirectory : outputDirectory);
 
+            string failedDirectory = Path.GetDirectoryName(options.FailedOutputFilePath);
             Directory.CreateDirectory(
-                Path.GetDirectoryName(options.FailedOutputFilePath) ?? AppDomain.CurrentDomain.BaseDirectory);
+                string.IsNullOrEmpty(failedDirectory) ? AppDomain.CurrentDomain.BaseDirectory : failedDirectory);
 
             // Clears the writer and throttle marks so a second run on the same engine starts from
             // zero.

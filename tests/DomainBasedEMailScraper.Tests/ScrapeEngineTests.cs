@@ -91,6 +91,29 @@ namespace DomainBasedEMailScraper.Tests
             }
         }
 
+        [Fact]
+        public async Task ScrapeRun_WritesToBareFileNamesInTheCurrentFolder()
+        {
+            using (var server = new TestServer(context => TestServer.Write(context, "info@site.org")))
+            {
+                string name = Path.GetFileName(_folder);
+                _options.OutputFilePath = name + "-emails.txt";
+                _options.FailedOutputFilePath = name + "-failed.txt";
+                try
+                {
+                    await Run(server.Url("/") + "\nbad target");
+
+                    Assert.Equal(new[] { "inf***org" }, Written);
+                    Assert.Equal(new[] { "bad target" }, Failed);
+                }
+                finally
+                {
+                    File.Delete(_options.OutputFilePath);
+                    File.Delete(_options.FailedOutputFilePath);
+                }
+            }
+        }
+
         [Theory]
         [InlineData(true)]
         [InlineData(false)]
