@@ -109,6 +109,17 @@ namespace DomainBasedEMailScraper
                     stats.InputEnumerationCompleted = true;
                 }
 
+                // Targets still in flight when cancellation or an error leaves the loop finish
+                // before the writers close. Their own exceptions are left to the one that left the
+                // loop.
+                try
+                {
+                    await Task.WhenAll(inflightTasks).ConfigureAwait(false);
+                }
+                catch (Exception)
+                {
+                }
+
                 // Buffered e-mails are flushed to the output file before all writers are flushed
                 // and closed. This also runs on cancellation.
                 _writer.FlushBuffer(options.OutputFilePath);
