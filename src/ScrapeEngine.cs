@@ -87,8 +87,7 @@ namespace DomainBasedEMailScraper
                             await completedTask.ConfigureAwait(false);
                         }
 
-                        var currentTarget = rawTarget;
-                        inflightTasks.Add(ProcessTargetSafelyAsync(currentTarget, options, stats, token, logAction));
+                        inflightTasks.Add(ProcessTargetSafelyAsync(rawTarget, options, stats, token, logAction));
                     }
                 }
 
