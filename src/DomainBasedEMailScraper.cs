@@ -70,6 +70,6 @@ namespace DomainBasedEMailScraper
     public sealed class TargetCountProgress
     {
         public int LinesRead { get; set; }
-        public int UniqueTargetsFound { get; set; }
+        public int ValidTargetsFound { get; set; }
     }
 }

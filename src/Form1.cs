@@ -326,7 +326,7 @@ namespace DomainBasedEMailScraper
                     lock (stats)
                     {
                         stats.CountScanLinesRead = progress.LinesRead;
-                        stats.CountScanTargetsFound = progress.UniqueTargetsFound;
+                        stats.CountScanTargetsFound = progress.ValidTargetsFound;
                     }
                 }, token);
 

@@ -35,7 +35,7 @@ namespace DomainBasedEMailScraper
                 progressAction(new TargetCountProgress
                 {
                     LinesRead = linesRead,
-                    UniqueTargetsFound = validTargetCount
+                    ValidTargetsFound = validTargetCount
                 });
             }
 
@@ -193,7 +193,7 @@ namespace DomainBasedEMailScraper
                 progressAction(new TargetCountProgress
                 {
                     LinesRead = linesRead,
-                    UniqueTargetsFound = targetCount
+                    ValidTargetsFound = targetCount
                 });
             }
         }

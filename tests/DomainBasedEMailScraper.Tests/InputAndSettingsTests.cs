@@ -34,7 +34,7 @@ namespace DomainBasedEMailScraper.Tests
 
             Assert.Equal(1202, total);
             Assert.Equal(new[] { 1000, 2000, 2404 }, reports.Select(r => r.LinesRead).ToArray());
-            Assert.Equal(total, reports.Last().UniqueTargetsFound);
+            Assert.Equal(total, reports.Last().ValidTargetsFound);
             Assert.Equal(total, InputTargetEnumerable.EnumerateTargetBatches(text, inputFile, 500).Sum(batch => batch.Count));
         }
 
