@@ -96,8 +96,7 @@ namespace DomainBasedEMailScraper
             Action<TargetCountProgress> progressAction,
             CancellationToken token)
         {
-            string normalizedText = text ?? string.Empty;
-            using (StringReader reader = new StringReader(normalizedText))
+            using (StringReader reader = new StringReader(text ?? string.Empty))
             {
                 string line;
                 while ((line = reader.ReadLine()) != null)
@@ -148,8 +147,7 @@ namespace DomainBasedEMailScraper
         // 输出：目标字符串枚举。
         private static IEnumerable<string> EnumerateTextTargets(string text)
         {
-            string normalizedText = text ?? string.Empty;
-            using (StringReader reader = new StringReader(normalizedText))
+            using (StringReader reader = new StringReader(text ?? string.Empty))
             {
                 string line;
                 while ((line = reader.ReadLine()) != null)
